@@ -277,7 +277,7 @@ namespace dosikaFunClub
 
             try
             {
-                OleDbConnection Conn = new OleDbConnection("Provider=sqloledb;Network Library=DBMSSOCN;Data Source=192.168.7.24,5070; Initial Catalog=Subscription;User ID=smpptalk;Password=<password>");
+                OleDbConnection Conn = new OleDbConnection(System.Configuration.ConfigurationManager.ConnectionStrings["Subscription"].ConnectionString);
                 OleDbCommand Cmd = new OleDbCommand(SQL, Conn);
                 foreach (object value in values)
                 {
