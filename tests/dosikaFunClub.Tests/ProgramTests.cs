@@ -202,6 +202,7 @@ namespace dosikaFunClub.Tests
 
             Assert.Equal("0", Replies());
             Assert.EndsWith("-error", File.ReadAllText(Directory.GetFiles(workDir, "*.txt").Single()).Trim());
+            Directory.Delete(workDir, true);
         }
     }
 }
