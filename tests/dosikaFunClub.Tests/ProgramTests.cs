@@ -52,6 +52,8 @@ namespace dosikaFunClub.Tests
 
         string Replies() => Sql("select count(*) from ozekimessageout where receiver = ?", Receiver);
 
+        string Users() => Sql("select count(*) from userr where numberr = ?", Receiver);
+
         string Status() => Sql("select group_concat(status) from subscription where user_id = (select id from userr where numberr = ?)", Receiver);
 
         string Flags() => Sql("select group_concat(flag order by flag) from dosika_reg where number = ?", Receiver);
@@ -73,7 +75,7 @@ namespace dosikaFunClub.Tests
             Send("id:1234", "sub:001", "dlvrd:001");
 
             Assert.Equal("0", Replies());
-            Assert.Equal("0", Sql("select count(*) from userr where numberr = ?", Receiver));
+            Assert.Equal("0", Users());
         }
 
         [Fact]
@@ -82,7 +84,7 @@ namespace dosikaFunClub.Tests
             RunFrom(ProgramDir, "", "0" + number, "2255", "Dosika");
 
             Assert.Equal("0", Replies());
-            Assert.Equal("0", Sql("select count(*) from userr where numberr = ?", Receiver));
+            Assert.Equal("0", Users());
         }
 
         [Fact]
@@ -91,7 +93,7 @@ namespace dosikaFunClub.Tests
             Send("hello");
             Send("hello");
 
-            Assert.Equal("1", Sql("select count(*) from userr where numberr = ?", Receiver));
+            Assert.Equal("1", Users());
         }
 
         [Fact]
