@@ -73,7 +73,7 @@ namespace dosikaFunClub
                     }
 
                     string first3Kw = executedb("select id from keywords where keyword like ?;", firstLetters + "%");
-                    string firstLast4Kw = executedb("select id from keywords where keyword like 'Dosika';");
+                    string dosikaKw = executedb("select id from keywords where keyword like 'Dosika';");
 
                     // check for keyword
                     if (first3Kw.Trim().Equals("error") || first3Kw.Trim().Equals(""))
@@ -118,18 +118,18 @@ namespace dosikaFunClub
 
                             if (foundWord.Equals(true))
                             {
-                                executedb("update subscription set status='0' where (kw_id=? AND user_id=(select id from userr where numberr = ?) AND short_id=(select id from shortcodes where shortcode = ?));", firstLast4Kw, sender, shortcode);
+                                executedb("update subscription set status='0' where (kw_id=? AND user_id=(select id from userr where numberr = ?) AND short_id=(select id from shortcodes where shortcode = ?));", dosikaKw, sender, shortcode);
                                 string replySubKw = executedb("select message from autoreplymessage where kw_id = '1' and scenario = 'Leave' and type_id = 1;");
                                 sendmessage(shortcode, sender, replySubKw, shortcode);
                             }
                             else
                             {
 
-                                string subscriptionStatus = executedb("select status from subscription where user_id = (select id from userr where numberr=?) AND kw_id = ? and short_id = (select id from shortcodes where shortcode = ?);", sender, firstLast4Kw, shortcode);
+                                string subscriptionStatus = executedb("select status from subscription where user_id = (select id from userr where numberr=?) AND kw_id = ? and short_id = (select id from shortcodes where shortcode = ?);", sender, dosikaKw, shortcode);
 
                                 if (subscriptionStatus.Trim().Equals("error") || subscriptionStatus.Trim().Equals(""))
                                 {
-                                    if (first3Kw.Equals(firstLast4Kw))
+                                    if (first3Kw.Equals(dosikaKw))
                                     {
                                         string[] tk = origMsg.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -147,10 +147,10 @@ namespace dosikaFunClub
                                             if (subkw != "")
                                             {
 
-                                                executedb("insert into subscription (kw_id, user_id, short_id, status) values (?, (select id from userr where numberr = ?), (select id from shortcodes where shortcode = ?), 1);", firstLast4Kw, sender, shortcode);
+                                                executedb("insert into subscription (kw_id, user_id, short_id, status) values (?, (select id from userr where numberr = ?), (select id from shortcodes where shortcode = ?), 1);", dosikaKw, sender, shortcode);
                                                 executedb("insert into dosika_reg (date, shortcode, number, flag) values ({fn NOW()}, ?, ?, 1);", shortcode, sender);
 
-                                                string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", firstLast4Kw);
+                                                string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", dosikaKw);
                                                 sendmessage(shortcode, sender, replySubKw, shortcode);
 
                                             }
@@ -186,12 +186,12 @@ namespace dosikaFunClub
 
                                     if (subscriptionStatus.Trim().Equals("0"))
                                     {
-                                        if (first3Kw.Equals(firstLast4Kw))
+                                        if (first3Kw.Equals(dosikaKw))
                                         {
-                                            executedb("update subscription set status='1' where (kw_id=? AND user_id=(select id from userr where numberr = ?) AND short_id=(select id from shortcodes where shortcode = ?));", firstLast4Kw, sender, shortcode);
+                                            executedb("update subscription set status='1' where (kw_id=? AND user_id=(select id from userr where numberr = ?) AND short_id=(select id from shortcodes where shortcode = ?));", dosikaKw, sender, shortcode);
 
                                             executedb("insert into dosika_reg (date, shortcode, number, flag) values ({fn NOW()}, ?, ?, 0);", shortcode, sender);
-                                            string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", firstLast4Kw);
+                                            string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", dosikaKw);
                                             sendmessage(shortcode, sender, replySubKw, shortcode);
                                         }
                                         else
