@@ -79,8 +79,8 @@ namespace dosikaFunClub
                     if (first3Kw.Trim().Equals("error") || first3Kw.Trim().Equals(""))
                     {
                         // check for negative keyword
-                        string nodKw = executedb("select id from negative_words where word=?;", servicetype);
-                        if (!nodKw.Trim().Equals("error") && !nodKw.Trim().Equals(""))
+                        string negWord = executedb("select id from negative_words where word=?;", servicetype);
+                        if (!negWord.Trim().Equals("error") && !negWord.Trim().Equals(""))
                         {
                             executedb("update subscription set status='0' where user_id=(select id from userr where numberr = ?) and short_id=(select id from shortcodes where shortcode = ?);", sender, shortcode);
 
