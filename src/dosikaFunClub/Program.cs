@@ -91,8 +91,8 @@ namespace dosikaFunClub
                             string subKw = executedb("select id from subkeywords where subkeyword like ?;", firstLetters + "%");
                             if (!subKw.Trim().Equals("error") && !subKw.Trim().Equals(""))
                             {
-                                string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'participate' and type_id = 0;", subKw);
-                                sendmessage(shortcode, sender, replySubKw, shortcode);
+                                string reply = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'participate' and type_id = 0;", subKw);
+                                sendmessage(shortcode, sender, reply, shortcode);
                             }
                             else
                             {
@@ -119,8 +119,8 @@ namespace dosikaFunClub
                             if (foundWord.Equals(true))
                             {
                                 executedb("update subscription set status='0' where (kw_id=? AND user_id=(select id from userr where numberr = ?) AND short_id=(select id from shortcodes where shortcode = ?));", dosikaKw, sender, shortcode);
-                                string replySubKw = executedb("select message from autoreplymessage where kw_id = '1' and scenario = 'Leave' and type_id = 1;");
-                                sendmessage(shortcode, sender, replySubKw, shortcode);
+                                string reply = executedb("select message from autoreplymessage where kw_id = '1' and scenario = 'Leave' and type_id = 1;");
+                                sendmessage(shortcode, sender, reply, shortcode);
                             }
                             else
                             {
@@ -150,8 +150,8 @@ namespace dosikaFunClub
                                                 executedb("insert into subscription (kw_id, user_id, short_id, status) values (?, (select id from userr where numberr = ?), (select id from shortcodes where shortcode = ?), 1);", dosikaKw, sender, shortcode);
                                                 executedb("insert into dosika_reg (date, shortcode, number, flag) values ({fn NOW()}, ?, ?, 1);", shortcode, sender);
 
-                                                string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", dosikaKw);
-                                                sendmessage(shortcode, sender, replySubKw, shortcode);
+                                                string reply = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", dosikaKw);
+                                                sendmessage(shortcode, sender, reply, shortcode);
 
                                             }
                                             else
@@ -160,8 +160,8 @@ namespace dosikaFunClub
                                                 executedb("insert into subscription (kw_id, user_id, short_id, status) values (?, (select id from userr where numberr = ?), (select id from shortcodes where shortcode = ?), 1);", first3Kw, sender, shortcode);
                                                 executedb("insert into dosika_reg (date, shortcode, number, flag) values ({fn NOW()}, ?, ?, 1);", shortcode, sender);
 
-                                                string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", first3Kw);
-                                                sendmessage(shortcode, sender, replySubKw, shortcode);
+                                                string reply = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", first3Kw);
+                                                sendmessage(shortcode, sender, reply, shortcode);
                                             }
                                         }
                                         catch
@@ -170,8 +170,8 @@ namespace dosikaFunClub
                                             executedb("insert into subscription (kw_id, user_id, short_id, status) values (?, (select id from userr where numberr = ?), (select id from shortcodes where shortcode = ?), 1);", first3Kw, sender, shortcode);
                                             executedb("insert into dosika_reg (date, shortcode, number, flag) values ({fn NOW()}, ?, ?, 1);", shortcode, sender);
 
-                                            string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", first3Kw);
-                                            sendmessage(shortcode, sender, replySubKw, shortcode);
+                                            string reply = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", first3Kw);
+                                            sendmessage(shortcode, sender, reply, shortcode);
                                         }
                                     }
                                     else
@@ -191,8 +191,8 @@ namespace dosikaFunClub
                                             executedb("update subscription set status='1' where (kw_id=? AND user_id=(select id from userr where numberr = ?) AND short_id=(select id from shortcodes where shortcode = ?));", dosikaKw, sender, shortcode);
 
                                             executedb("insert into dosika_reg (date, shortcode, number, flag) values ({fn NOW()}, ?, ?, 0);", shortcode, sender);
-                                            string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", dosikaKw);
-                                            sendmessage(shortcode, sender, replySubKw, shortcode);
+                                            string reply = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'Entry' and type_id = 1;", dosikaKw);
+                                            sendmessage(shortcode, sender, reply, shortcode);
                                         }
                                         else
                                         {
@@ -220,28 +220,28 @@ namespace dosikaFunClub
                                                 string subKw = executedb("select id from subkeywords where subkeyword=?;", subkw);
                                                 if (!subKw.Trim().Equals("error") && !subKw.Trim().Equals(""))
                                                 {
-                                                    string replySubKw = executedb("select message from autoreplymessage where kw_id = (select id from subkeywords where subkeyword=?) and scenario = 'participate' and type_id = 0;", subkw);
-                                                    sendmessage(shortcode, sender, replySubKw, shortcode);
+                                                    string reply = executedb("select message from autoreplymessage where kw_id = (select id from subkeywords where subkeyword=?) and scenario = 'participate' and type_id = 0;", subkw);
+                                                    sendmessage(shortcode, sender, reply, shortcode);
                                                 }
                                                 else
                                                 {
-                                                    string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'participate' and type_id = 1;", first3Kw);
-                                                    sendmessage(shortcode, sender, replySubKw, shortcode);
+                                                    string reply = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'participate' and type_id = 1;", first3Kw);
+                                                    sendmessage(shortcode, sender, reply, shortcode);
 
                                                 }
 
                                             }
                                             else
                                             {
-                                                string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'participate' and type_id = 1;", first3Kw);
-                                                sendmessage(shortcode, sender, replySubKw, shortcode);
+                                                string reply = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'participate' and type_id = 1;", first3Kw);
+                                                sendmessage(shortcode, sender, reply, shortcode);
                                             }
 
                                         }
                                         catch
                                         {
-                                            string replySubKw = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'participate' and type_id = 1;", first3Kw);
-                                            sendmessage(shortcode, sender, replySubKw, shortcode);
+                                            string reply = executedb("select message from autoreplymessage where kw_id = ? and scenario = 'participate' and type_id = 1;", first3Kw);
+                                            sendmessage(shortcode, sender, reply, shortcode);
 
                                         }
                                     }
