@@ -55,8 +55,8 @@ namespace dosikaFunClub
 
                     if (servicetype.Length == 0)
                     {
-                        string ussdSession = "Kestrel Mobile SMS menu. For details about Dosika reply with letter D: To subscribe Reply with R: other services reply with X. Customer Care Lines 0700000000/1";
-                        sendmessage(shortcode, sender, ussdSession, shortcode);
+                        string menu = "Kestrel Mobile SMS menu. For details about Dosika reply with letter D: To subscribe Reply with R: other services reply with X. Customer Care Lines 0700000000/1";
+                        sendmessage(shortcode, sender, menu, shortcode);
                         Console.ReadLine();
                         return;
                     }
