@@ -341,11 +341,11 @@ namespace dosikaFunClub
         {
             string scheduledtime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
-            string resultMobifyCr = executedb("insert into ozekimessageout (sender,receiver,msg,status,flag,scheduledtime,keyword) values (?,?,?,'send','1',?,'0')", shortcode.Replace("+", "").Trim(), recipient.Trim(), message, scheduledtime);
+            string insertResult = executedb("insert into ozekimessageout (sender,receiver,msg,status,flag,scheduledtime,keyword) values (?,?,?,'send','1',?,'0')", shortcode.Replace("+", "").Trim(), recipient.Trim(), message, scheduledtime);
 
-            if (!resultMobifyCr.Equals("InsertSuccess"))
+            if (!insertResult.Equals("InsertSuccess"))
             {
-                writeError(resultMobifyCr);
+                writeError(insertResult);
             }
       
         }
