@@ -32,11 +32,9 @@ namespace dosikaFunClub
                         servicetype = "";
                     }
 
-                    string idd = "id:";
-
                     string subkw = "";
 
-                    if (servicetype.StartsWith(idd))
+                    if (servicetype.StartsWith("id:"))
                     {
                         Console.ReadLine();
                         return;
@@ -116,7 +114,7 @@ namespace dosikaFunClub
                                 }
                             }
 
-                            if (foundWord.Equals(true))
+                            if (foundWord)
                             {
                                 executedb("update subscription set status='0' where (kw_id=? AND user_id=(select id from userr where numberr = ?) AND short_id=(select id from shortcodes where shortcode = ?));", dosikaKw, sender, shortcode);
                                 string reply = executedb("select message from autoreplymessage where kw_id = '1' and scenario = 'Leave' and type_id = 1;");
