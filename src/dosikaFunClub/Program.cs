@@ -348,7 +348,7 @@ namespace dosikaFunClub
       
         }
 
-        public static int createFileX()
+        public static int createLogFile()
         {
 
             int fileCreated = 0;
@@ -406,7 +406,7 @@ namespace dosikaFunClub
             }
             else
             {
-                createFileX();
+                createLogFile();
                 System.IO.TextWriter tws = new System.IO.StreamWriter(filepath, true);
                 tws.WriteLine(currDate + "-" + errMsg);
                 tws.Close();
