@@ -407,9 +407,9 @@ namespace dosikaFunClub
             else
             {
                 createLogFile();
-                System.IO.TextWriter tws = new System.IO.StreamWriter(filepath, true);
-                tws.WriteLine(currDate + "-" + errMsg);
-                tws.Close();
+                System.IO.TextWriter tsw = new System.IO.StreamWriter(filepath, true);
+                tsw.WriteLine(currDate + "-" + errMsg);
+                tsw.Close();
 
             }
 
